@@ -22,16 +22,17 @@ static class Check {
     // Файлы в подпапках этой папки по относительному имени, без вложенных папок данных из списка.
     static Dictionary<string, string> Loose(string dir, List<string> others) {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        // Only folders strictly inside dir count, and the trailing backslash keeps "data2" from
+        // Only folders strictly inside dir count, and the trailing separator keeps "data2" from
         // matching "data".
-        var seeds = others.Where(o => o.Length > dir.Length && o.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
-            .Select(o => o + "\\").ToList();
+        char sep = Path.DirectorySeparatorChar;
+        var seeds = others.Where(o => o.Length > dir.Length && o.StartsWith(dir.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
+            .Select(o => o + sep).ToList();
         try {
             foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) {
-                string name = f.Substring(dir.Length).TrimStart('\\');
+                string name = f.Substring(dir.Length).TrimStart(sep);
                 // Files lying directly in dir are skipped, and files under a nested data folder
                 // are left for that folder, so no file is counted twice.
-                if (name.IndexOf('\\') < 0 || seeds.Any(i => f.StartsWith(i, StringComparison.OrdinalIgnoreCase))) continue;
+                if (name.IndexOf(sep) < 0 || seeds.Any(i => f.StartsWith(i, StringComparison.OrdinalIgnoreCase))) continue;
                 d[name] = f;
             }
         } catch (Exception) { }

@@ -78,7 +78,7 @@ internal static class Game
                     ?? RegValue(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath");
         if (string.IsNullOrEmpty(steam)) return libraries;
         // SteamPath is stored with forward slashes.
-        steam = steam.Replace('/', '\\');
+        steam = steam.Replace('/', Path.DirectorySeparatorChar);
         libraries.Add(steam);
         try
         {
