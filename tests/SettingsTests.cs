@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 public class SettingsTests
@@ -32,5 +33,27 @@ public class SettingsTests
 
         Assert.Equal(new[] { "[GUI]", "color topic enable = true", "color topic specific = 0.45 0.5 0.8 1", "[Video]", "vsync = true" },
                      File.ReadAllLines(settings));
+    }
+
+    [Fact]
+    public void GraphicsWindowWritesTheChosenValues()
+    {
+        string root = Client.New();
+        using (var form = new GraphicsForm())
+        {
+            form.Show();
+            var boxes = form.Controls.OfType<ComboBox>().ToList();
+            boxes[0].SelectedItem = "Красиво";
+            boxes[1].SelectedItem = "1280×720";
+            boxes[2].SelectedItem = "В окне";
+            form.Controls.OfType<CheckBox>().Single().Checked = false;
+            form.Controls.OfType<Button>().First(b => b.Text == "ОК").PerformClick();
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+        }
+        string settings = Path.Combine(root, "userdata", "settings.cfg");
+        Assert.Equal("true", GraphicsSettings.Get(settings, "Shadows", "enable shadows"));
+        Assert.Equal("720", GraphicsSettings.Get(settings, "Video", "resolution y"));
+        Assert.Equal("2", GraphicsSettings.Get(settings, "Video", "window mode"));
+        Assert.False(Prefs.Replacers(Path.Combine(root, "userdata")));
     }
 }

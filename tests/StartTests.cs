@@ -81,4 +81,20 @@ public class StartTests
         }
         finally { Environment.SetEnvironmentVariable("MW_UPDATE_EXIT", null); }
     }
+
+    [Fact]
+    public void FindGameWritesTheResultFirst()
+    {
+        string root = Client.New();
+        Client.Install(root);
+        string game = Client.Game(Path.Combine(root, "Morrowind", "Data Files"));
+        string log = Path.Combine(root, "userdata", "game-search.log");
+        Client.Write(root, "mw-pack.yaml", "game: Morrowind\n");
+        Client.Run(root, "--find-game");
+        Assert.Equal(new[] { "OK " + game, game + " — годится" }, File.ReadAllLines(log));
+
+        Client.Write(root, "mw-pack.yaml", "game: Empty\n");
+        Client.Run(root, "--find-game");
+        Assert.Equal(new[] { "НЕТ", Path.Combine(root, "Empty") + " — нет Morrowind.esm ни в самой папке, ни в Data Files" }, File.ReadAllLines(log));
+    }
 }
