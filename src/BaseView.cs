@@ -73,7 +73,7 @@ static class BaseView {
             if (src == null || Directory.Exists(dst)) continue;
             var psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c mklink /J \"" + dst + "\" \"" + src + "\"");
             psi.UseShellExecute = false; psi.CreateNoWindow = true;
-            System.Diagnostics.Process.Start(psi).WaitForExit();
+            using (var link = System.Diagnostics.Process.Start(psi)) link.WaitForExit();
         }
         // из Textures — только картинки меню
         string menuSrc = Directory.GetDirectories(game).FirstOrDefault(d => string.Equals(Path.GetFileName(d), "Textures", StringComparison.OrdinalIgnoreCase));

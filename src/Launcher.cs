@@ -469,8 +469,10 @@ static class Launcher
             for (int attempt = 0; attempt < 2; attempt++)
             {
                 var info = new ProcessStartInfo(openmw) { WorkingDirectory = engine, UseShellExecute = false };
-                // Each argument is wrapped in quotes so spaces survive.
-                if (gameArgs.Length > 0) info.Arguments = string.Join(" ", Array.ConvertAll(gameArgs, a => "\"" + a + "\""));
+                // Each argument is wrapped in quotes so spaces survive; quotes inside and the
+                // backslashes before them or before the closing quote are escaped.
+                if (gameArgs.Length > 0) info.Arguments = string.Join(" ", Array.ConvertAll(gameArgs, a =>
+                    "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""));
                 var proc = Process.Start(info);
                 // Only a nonzero exit within 20 seconds offers the retry. A process still running
                 // at 20 s, exit code 0, or any second attempt counts as started.

@@ -64,6 +64,8 @@ internal class UpdateForm : Form
         bar.Style = ProgressBarStyle.Marquee;
         resultText = "";
         lock (log) { log.Length = 0; }
+        // The previous run has ended by the time retry or repair shows.
+        if (proc != null) proc.Dispose();
         new Thread(() => RunUpdater(verify)) { IsBackground = true }.Start();
     }
 
@@ -102,8 +104,8 @@ internal class UpdateForm : Form
         {
             string msg = x.Message;
             // A failure to start or read the updater is reported as exit code 1 with the exception
-            // text.
-            BeginInvoke(new Action(() => { resultText = msg; Finish(1); }));
+            // text, unless the window is already closed.
+            try { BeginInvoke(new Action(() => { resultText = msg; Finish(1); })); } catch (InvalidOperationException) { }
         }
     }
 

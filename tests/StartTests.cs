@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -80,6 +81,16 @@ public class StartTests
             }
         }
         finally { Environment.SetEnvironmentVariable("MW_UPDATE_EXIT", null); }
+    }
+
+    [Fact]
+    public void UpdaterEndingAfterTheWindowClosedIsLeftAlone()
+    {
+        var form = new UpdateForm(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mw-update.exe"));
+        form.Show();
+        form.Close();
+        // what the worker thread runs once the window is gone; a throw here ends the program
+        typeof(UpdateForm).GetMethod("RunUpdater", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
     }
 
     [Fact]
