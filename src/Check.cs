@@ -25,14 +25,14 @@ static class Check {
         // Only folders strictly inside dir count, and the trailing separator keeps "data2" from
         // matching "data".
         char sep = Path.DirectorySeparatorChar;
-        var seeds = others.Where(o => o.Length > dir.Length && o.StartsWith(dir.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
+        var nested = others.Where(o => o.Length > dir.Length && o.StartsWith(dir.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
             .Select(o => o + sep).ToList();
         try {
             foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)) {
                 string name = f.Substring(dir.Length).TrimStart(sep);
                 // Files lying directly in dir are skipped, and files under a nested data folder
                 // are left for that folder, so no file is counted twice.
-                if (name.IndexOf(sep) < 0 || seeds.Any(i => f.StartsWith(i, StringComparison.OrdinalIgnoreCase))) continue;
+                if (name.IndexOf(sep) < 0 || nested.Any(i => f.StartsWith(i, StringComparison.OrdinalIgnoreCase))) continue;
                 d[name] = f;
             }
         } catch (Exception) { }
@@ -50,7 +50,7 @@ static class Check {
         string mp = Path.Combine(Launcher.root, "mod", "mp_build.yaml");
         if (File.Exists(mp)) o.Add("Сборка клиента: " + string.Join(" ", File.ReadAllLines(mp).Select(l => l.Trim())));
         o.Add("Комплект: " + (Launcher.OpenRelease ? "открытый выпуск (игру приносит игрок)" : "с игрой внутри (data\\Morrowind.esm)"));
-        if (File.Exists(Pack.File_)) {
+        if (File.Exists(Pack.FilePath)) {
             o.Add("Файл сборки mw-pack.yaml: " + (Pack.Error == null
                 ? "«" + (Pack.Name ?? "без имени") + "»" + (Pack.Game != null ? ", игра: " + Pack.Game : "") + (Pack.Graphics != null ? ", графика: " + Pack.Graphics + (File.Exists(Pack.Graphics) ? "" : " (НЕТ ФАЙЛА)") : "")
                 : "НЕ ПРОЧИТАН — " + Pack.Error));

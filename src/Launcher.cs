@@ -80,15 +80,15 @@ static class Launcher
             if (File.Exists(cfg))
             {
                 string xml = File.ReadAllText(cfg);
-                Regex jump = new Regex("(<Control name=\"9\"[^>]*>\\s*<KeyBinder key=\")44(\")");
-                Regex use = new Regex("(<Control name=\"11\"[^>]*>\\s*<KeyBinder key=\")8(\")");
+                Regex activate = new Regex("(<Control name=\"9\"[^>]*>\\s*<KeyBinder key=\")44(\")");
+                Regex jump = new Regex("(<Control name=\"11\"[^>]*>\\s*<KeyBinder key=\")8(\")");
                 // Both bindings must match before either is changed, so a half swap never happens.
-                if (jump.IsMatch(xml) && use.IsMatch(xml))
+                if (activate.IsMatch(xml) && jump.IsMatch(xml))
                 {
                     // ${1} is used instead of $1 because the group is followed by the digit 8, and
                     // "$18" would be read as group 18.
-                    xml = jump.Replace(xml, "${1}8${2}");
-                    xml = use.Replace(xml, "${1}44${2}");
+                    xml = activate.Replace(xml, "${1}8${2}");
+                    xml = jump.Replace(xml, "${1}44${2}");
                     File.WriteAllText(cfg, xml);
                 }
             }
@@ -134,8 +134,8 @@ static class Launcher
                 // change with letter case or separator. It relies on GetFiles returning paths that
                 // begin with dir exactly as passed.
                 string rel = f.Substring(dir.Length).TrimStart('\\', '/').Replace('\\', '/').ToLowerInvariant();
-                string file = Hex(sha.ComputeHash(File.ReadAllBytes(f)));
-                lines.Add(Encoding.UTF8.GetBytes(rel + " " + file + "\n"));
+                string sum = Hex(sha.ComputeHash(File.ReadAllBytes(f)));
+                lines.Add(Encoding.UTF8.GetBytes(rel + " " + sum + "\n"));
             }
             // Lines are sorted by raw UTF-8 bytes, not by culture-aware string order. When one
             // line is a prefix of another, the shorter one goes first. Without this the sum would
@@ -157,9 +157,9 @@ static class Launcher
         var rows = new List<string[]>();
         string listPath = Path.Combine(root, "mod", "mp_client_mods.txt");
         if (!File.Exists(listPath)) return rows;
-        foreach (string line0 in File.ReadAllLines(listPath))
+        foreach (string raw in File.ReadAllLines(listPath))
         {
-            string line = line0.Trim();
+            string line = raw.Trim();
             if (line == "" || line.StartsWith("#")) continue;
             var parts = line.Split('|').Select(p => p.Trim()).ToArray();
             // Rows with fewer than three fields are dropped, so row[1] (file name) and row[2]
@@ -280,9 +280,9 @@ static class Launcher
     public static List<string> TamrielDirs()
     {
         var dirs = new List<string>();
-        string root = Path.Combine(Launcher.root, "tamriel");
-        if (!Directory.Exists(root)) return dirs;
-        dirs.Add(root);
+        string tamriel = Path.Combine(Launcher.root, "tamriel");
+        if (!Directory.Exists(tamriel)) return dirs;
+        dirs.Add(tamriel);
         var found = new List<string>();
         Action<string,int> walk = null;
         walk = (dir, depth) =>
@@ -297,7 +297,7 @@ static class Launcher
             }
         };
         // Depth 2 covers the children and grandchildren of tamriel.
-        walk(root, 2);
+        walk(tamriel, 2);
         found.Sort(StringComparer.OrdinalIgnoreCase);
         dirs.AddRange(found);
         // Folders holding the translation mark move to the end, so their files come after the

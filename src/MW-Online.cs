@@ -360,14 +360,14 @@ internal class NeedForm : Form
 // mw-online.cfg в папке пользовательских данных: ключ = значение.
 internal static class Prefs
 {
-    private static string File_(string userdata) { return Path.Combine(userdata, "mw-online.cfg"); }
+    private static string FilePath(string userdata) { return Path.Combine(userdata, "mw-online.cfg"); }
 
     public static string Get(string userdata, string key, string def)
     {
         try
         {
-            if (File.Exists(File_(userdata)))
-                foreach (string raw in File.ReadAllLines(File_(userdata)))
+            if (File.Exists(FilePath(userdata)))
+                foreach (string raw in File.ReadAllLines(FilePath(userdata)))
                 {
                     int i = raw.IndexOf('=');
                     // The first matching line wins. Keys are compared after trimming and are
@@ -382,7 +382,7 @@ internal static class Prefs
     public static void Set(string userdata, string key, string value)
     {
         var lines = new List<string>();
-        try { if (File.Exists(File_(userdata))) lines = File.ReadAllLines(File_(userdata)).ToList(); } catch (Exception) { }
+        try { if (File.Exists(FilePath(userdata))) lines = File.ReadAllLines(FilePath(userdata)).ToList(); } catch (Exception) { }
         // All lines for the key are removed and the new one is appended, so a changed key moves to
         // the end of the file.
         lines.RemoveAll(l => { int i = l.IndexOf('=');
@@ -390,7 +390,7 @@ internal static class Prefs
         // The header is written only when the file is missing, empty or unreadable.
         if (lines.Count == 0) lines.Add("# Настройки MW-Online.exe (окно графики: Shift при запуске)");
         lines.Add(key + " = " + value);
-        try { File.WriteAllLines(File_(userdata), lines, new System.Text.UTF8Encoding(false)); } catch (Exception) { }
+        try { File.WriteAllLines(FilePath(userdata), lines, new System.Text.UTF8Encoding(false)); } catch (Exception) { }
     }
 
     /// <summary>
@@ -488,7 +488,7 @@ internal static class Pack
     public static bool Loaded;
     public static string Error;                       // из-за чего pack-файл не пригодился
 
-    public static string File_ { get { return Path.Combine(Launcher.root, "mw-pack.yaml"); } }
+    public static string FilePath { get { return Path.Combine(Launcher.root, "mw-pack.yaml"); } }
 
     // Значение в условном yaml-е: снимаются кавычки и хвостовой комментарий.
     private static string Unquote(string s)
@@ -520,11 +520,11 @@ internal static class Pack
         // keeps the reason.
         if (Loaded) return;
         Loaded = true;
-        if (!File.Exists(File_)) return;
+        if (!File.Exists(FilePath)) return;
         try
         {
             string section = null;
-            foreach (string raw in File.ReadAllLines(File_, System.Text.Encoding.UTF8))
+            foreach (string raw in File.ReadAllLines(FilePath, System.Text.Encoding.UTF8))
             {
                 // Strips the UTF-8 byte order mark that may remain on the first line.
                 string line = raw.TrimEnd().TrimStart('\uFEFF');
