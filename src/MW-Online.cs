@@ -255,12 +255,12 @@ internal class NeedForm : Form
     private int AddText(string text, int x, int y, Font font, Color color)
     {
         var l = new Label { Text = text, Left = x, Top = y, AutoSize = true,
-                            MaximumSize = new System.Drawing.Size(W - x, 0), ForeColor = color };
+                            MaximumSize = new Size(W - x, 0), ForeColor = color };
         if (font != null) l.Font = font;
         Controls.Add(l);
         // The same width limit as MaximumSize is used, so the height returned counts the wrapped
         // lines. AddText returns the y for the next control.
-        return y + l.GetPreferredSize(new System.Drawing.Size(W - x, 0)).Height;
+        return y + l.GetPreferredSize(new Size(W - x, 0)).Height;
     }
 
     private int AddRow(bool ok, string name, string detail, int y)
@@ -276,10 +276,10 @@ internal class NeedForm : Form
 
     public NeedForm(string gameData, List<string> report, List<Needs.Part> parts)
     {
-        Text = "MW-Online — чего не хватает";            // Caption
+        Text = "MW-Online — чего не хватает";
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 9.5f);
-        try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         int y = 14;
         y = AddText("Чего не хватает для игры", 16, y,
                     new Font(Font.FontFamily, 12, FontStyle.Bold), SystemColors.ControlText) + 6;
@@ -324,7 +324,7 @@ internal class NeedForm : Form
                     string url = link.Value;
                     l.LinkClicked += (s, e) => Needs.Open(url);
                     Controls.Add(l);
-                    int w = l.GetPreferredSize(System.Drawing.Size.Empty).Width;
+                    int w = l.GetPreferredSize(Size.Empty).Width;
                     // Wraps to a new row when the link would pass the form width. A link already
                     // at the row start stays put, even if it is too wide.
                     if (lx + w > W && lx > 40) { lx = 40; y += 22; l.Left = lx; l.Top = y; }
@@ -345,7 +345,7 @@ internal class NeedForm : Form
         var open = new Button { Text = "Открыть папку tamriel", Left = 16, Top = y, Width = 180, Height = 30 };
         open.Click += (s, e) =>
         {
-            try { System.IO.Directory.CreateDirectory(tamriel); } catch (Exception) { }
+            try { Directory.CreateDirectory(tamriel); } catch (Exception) { }
             Needs.Open(tamriel);
         };
         var again = new Button { Text = "Проверить снова", DialogResult = DialogResult.Retry, Left = 314, Top = y, Width = 150, Height = 30 };
@@ -353,7 +353,7 @@ internal class NeedForm : Form
         Controls.AddRange(new Control[] { open, again, close });
         AcceptButton = again; CancelButton = close; ActiveControl = again;
         // Leaves room for the bottom row of buttons.
-        ClientSize = new System.Drawing.Size(W, y + 44);
+        ClientSize = new Size(W, y + 44);
     }
 }
 
